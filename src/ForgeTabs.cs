@@ -134,13 +134,13 @@ internal static class ForgePanelPatch
 }
 
 [HarmonyLib.HarmonyPatch(typeof(InventoryGui), "OnTabCraftPressed")]
-internal static class IdolTabPatch
+internal static class ConvertTabPatch
 {
     private static void Prefix(InventoryGui __instance) => ForgeTabs.Select(__instance, IdolTab.Convert);
 }
 
 [HarmonyLib.HarmonyPatch(typeof(InventoryGui), "OnTabUpgradePressed")]
-internal static class GearTabPatch
+internal static class UpgradeTabPatch
 {
     private static void Prefix(InventoryGui __instance) => ForgeTabs.Select(__instance, IdolTab.Upgrade);
 }
