@@ -27,7 +27,7 @@ public sealed class Plugin : BaseUnityPlugin
     /// Attempts are blocked while a refresh is queued, and on a client until the first server sync
     /// arrives; server, offline play or no sync instance count as ready.
     /// </summary>
-    internal static bool Ready => !Pending && ( Sync == null || ZNet.instance == null || ZNet.instance.IsServer() || Sync.InitialSyncDone);
+    internal static bool Ready => !Pending && (Sync == null || ZNet.instance == null || ZNet.instance.IsServer() || Sync.InitialSyncDone);
     private void Awake()
     {
         LogAttempt = message => Logger.LogInfo(message);
